@@ -1,0 +1,23 @@
+using System;
+using Mafi;
+
+namespace COISkylines {
+    /// <summary>
+    /// Prefixes every message with the mod's tag.
+    /// </summary>
+    internal static class ModLog {
+        public static void Warning(string message) {
+            Log.Warning("[Settlement Anarchy] " + message);
+        }
+
+        public static void Error(string message) {
+            Log.Error("[Settlement Anarchy] " + message);
+        }
+
+        public static void Exception(Exception exception, string message) {
+            // A null exception is replaced, so the message is still logged.
+            Log.Exception(exception ?? new Exception("Unknown exception."),
+                "[Settlement Anarchy] " + message);
+        }
+    }
+}
