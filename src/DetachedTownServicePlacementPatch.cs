@@ -5,7 +5,6 @@ using Mafi.Core.Buildings.Settlements;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static.Layout;
 using Mafi.Core.Entities.Validators;
-using Mafi.Core.Input;
 using Mafi.Localization;
 using Mafi.Unity.InputControl;
 
