@@ -39,7 +39,7 @@ namespace COISkylines
         /// </summary>
         public static bool IsTownService(IStaticEntity entity)
         {
-            return !(entity is ISettlementSquareModule) && entity?.Prototype is ISettlementModuleProto;
+            return !(entity is ISettlementSquareModule) && entity.Prototype is ISettlementModuleProto;
         }
 
         public static void TryAttach(IStaticEntity entity)
