@@ -39,7 +39,7 @@ namespace COISkylines {
         private static readonly KbCategory ControlsCategory = (KbCategory)(
             FirstCustomCategory + StableHash("settlement-anarchy") % 1000);
         private static readonly KeyBindings DefaultToggleBinding = KeyBindings.FromKey(
-            (KbCategory)FirstCustomCategory, ShortcutMode.DEFAULT, KeyCode.G);
+            ControlsCategory, ShortcutMode.DEFAULT, KeyCode.G);
 
         private static Harmony s_harmony;
 
