@@ -2,11 +2,8 @@ using System;
 using System.Reflection;
 using HarmonyLib;
 using Mafi.Core.Buildings.Settlements;
-using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static.Layout;
 using Mafi.Core.Entities.Validators;
-using Mafi.Localization;
-using Mafi.Unity.InputControl;
 
 namespace COISkylines {
     /// <summary>

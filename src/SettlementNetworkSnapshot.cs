@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
 using Mafi;
 using Mafi.Collections;
 using Mafi.Core.Buildings.Settlements;
-using Mafi.Core.Entities.Validators;
-using Mafi.Localization;
 
 namespace COISkylines
 {
