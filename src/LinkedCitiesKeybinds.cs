@@ -37,7 +37,7 @@ namespace COISkylines {
         /// non-negative, so the remainder is never negative.
         /// </summary>
         private static readonly KbCategory ControlsCategory = (KbCategory)(
-            FirstCustomCategory + StableHash("settlement-anarchy") % 1000);
+            FirstCustomCategory + StableHash(ModConstants.ModId) % 1000);
         private static readonly KeyBindings DefaultToggleBinding = KeyBindings.FromKey(
             ControlsCategory, ShortcutMode.DEFAULT, KeyCode.G);
 

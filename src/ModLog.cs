@@ -7,17 +7,17 @@ namespace COISkylines {
     /// </summary>
     internal static class ModLog {
         public static void Warning(string message) {
-            Log.Warning("[Settlement Anarchy] " + message);
+            Log.Warning(ModConstants.LogPrefix + message);
         }
 
         public static void Error(string message) {
-            Log.Error("[Settlement Anarchy] " + message);
+            Log.Error(ModConstants.LogPrefix + message);
         }
 
         public static void Exception(Exception exception, string message) {
             // A null exception is replaced, so the message is still logged.
             Log.Exception(exception ?? new Exception("Unknown exception."),
-                "[Settlement Anarchy] " + message);
+                ModConstants.LogPrefix + message);
         }
     }
 }
