@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Mafi;
-using Mafi.Collections;
 using Mafi.Core.Buildings.Settlements;
 
 namespace COISkylines
@@ -40,13 +38,11 @@ namespace COISkylines
                 snapshot.HousingCapacity = checked(snapshot.HousingCapacity + settlement.TotalHousingCapacity);
                 snapshot.Squares = checked(snapshot.Squares + settlement.SquareModules.Count);
                 snapshot.HousingModules = checked(snapshot.HousingModules + settlement.HousingModules.Count);
-                // These collections are cast to ICollectionWithCount to read a count; the cast
-                // throws if a collection does not implement it.
-                snapshot.FoodModules = checked(snapshot.FoodModules + ((ICollectionWithCount)settlement.AllFoodModules).Count);
-                snapshot.Hospitals = checked(snapshot.Hospitals + ((ICollectionWithCount)settlement.AllHospitals).Count);
-                snapshot.LandfillModules = checked(snapshot.LandfillModules + ((ICollectionWithCount)settlement.AllLandfillModules).Count);
-                snapshot.BioWasteModules = checked(snapshot.BioWasteModules + ((ICollectionWithCount)settlement.BioWasteModules).Count);
-                snapshot.RecyclablesModules = checked(snapshot.RecyclablesModules + ((ICollectionWithCount)settlement.RecyclablesModules).Count);
+                snapshot.FoodModules = checked(snapshot.FoodModules + settlement.AllFoodModules.Count);
+                snapshot.Hospitals = checked(snapshot.Hospitals + settlement.AllHospitals.Count);
+                snapshot.LandfillModules = checked(snapshot.LandfillModules + settlement.AllLandfillModules.Count);
+                snapshot.BioWasteModules = checked(snapshot.BioWasteModules + settlement.BioWasteModules.Count);
+                snapshot.RecyclablesModules = checked(snapshot.RecyclablesModules + settlement.RecyclablesModules.Count);
                 // A module serving several needs is counted once per need, so this is a count of
                 // need-module pairings, not of distinct buildings.
                 foreach (PopNeed need in settlement.AllNeeds)

@@ -104,13 +104,9 @@ namespace Mafi {
 }
 
 namespace Mafi.Collections {
-    public interface ICollectionWithCount {
-        int Count { get; }
-    }
-
     public class Dict<TKey, TValue> : Dictionary<TKey, TValue> { }
 
-    public class CountedList<T> : List<T>, ICollectionWithCount { }
+    public class CountedList<T> : List<T> { }
 }
 
 namespace Mafi.Localization {
