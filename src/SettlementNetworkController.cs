@@ -26,7 +26,7 @@ namespace COISkylines
         private bool m_dirty;
         private bool m_disposed;
         private bool m_isMerging;
-        private bool m_monthBoundaryReachedForPendingConversion;
+        private bool m_monthBoundaryReachedForPendingMerge;
         private bool m_subscribed;
         private bool m_waitingForMonthBoundary;
         private bool m_runtimeSupported = true;
@@ -154,7 +154,7 @@ namespace COISkylines
             }
 
             m_waitingForMonthBoundary = false;
-            m_monthBoundaryReachedForPendingConversion = true;
+            m_monthBoundaryReachedForPendingMerge = true;
             m_dirty = true;
         }
 
@@ -219,7 +219,7 @@ namespace COISkylines
             // The sort makes the target the settlement with the lowest square entity id, which
             // keeps the choice the same from one pass to the next.
             Settlement target = settlements[0];
-            bool deferralWasAlreadyReached = m_monthBoundaryReachedForPendingConversion;
+            bool deferralWasAlreadyReached = m_monthBoundaryReachedForPendingMerge;
 
             // Secondaries that already have daily records are merged only after a month boundary.
             // If the boundary was already reached, the merge proceeds even though records exist.
@@ -278,7 +278,7 @@ namespace COISkylines
 
             // Cleared only on success, so a merge that throws leaves the deferral reached, but the
             // exception handler has already disabled further passes.
-            m_monthBoundaryReachedForPendingConversion = false;
+            m_monthBoundaryReachedForPendingMerge = false;
         }
 
         private List<Settlement> GetSettlementsInStableOrder()
