@@ -219,11 +219,10 @@ namespace COISkylines
             // The sort makes the target the settlement with the lowest square entity id, which
             // keeps the choice the same from one pass to the next.
             Settlement target = settlements[0];
-            bool deferralWasAlreadyReached = m_monthBoundaryReachedForPendingMerge;
 
             // Secondaries that already have daily records are merged only after a month boundary.
             // If the boundary was already reached, the merge proceeds even though records exist.
-            if (!deferralWasAlreadyReached && SecondarySettlementsHaveMonthlyHistory(settlements))
+            if (!m_monthBoundaryReachedForPendingMerge && SecondarySettlementsHaveMonthlyHistory(settlements))
             {
                 m_waitingForMonthBoundary = true;
                 ModLog.Warning(
@@ -301,12 +300,9 @@ namespace COISkylines
             int lowest = int.MaxValue;
             foreach (ISettlementSquareModule square in settlement.SquareModules)
             {
-                // The square is taken as an IEntity only to read its id; squares that are not
-                // entities are skipped.
-                IEntity entity = square;
-                if (entity != null)
+                if (square != null)
                 {
-                    lowest = Math.Min(lowest, entity.Id.Value);
+                    lowest = Math.Min(lowest, square.Id.Value);
                 }
             }
 
